@@ -302,7 +302,7 @@ namespace CrashReporter
     {
       try
       {
-        var url                  = "https://www.crashreports.example/api/crashreport";
+        var url                  = Environment.GetEnvironmentVariable("CRASHREPORT_URL") ?? "https://www.crashreports.example/api/crashreport";
         var multipartFormContent = new MultipartFormDataContent();
         var fileStreamContent    = new StreamContent(File.OpenRead(zipFilePath));
         multipartFormContent.Add(fileStreamContent, name: "CrashReportFile", fileName: Path.GetFileName(zipFilePath));
