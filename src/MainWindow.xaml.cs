@@ -177,7 +177,9 @@ namespace CrashReporter
       }
       catch (Exception)
       {
-        throw new Exception("Failed to update appsettings.json");
+        // Called from the constructor, where a throw would end the program before the window
+        // shows. The window opens with the message, and the report can still be sent.
+        ErrorMessage = "Failed to update appsettings.json";
       }
     }
 
