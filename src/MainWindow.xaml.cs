@@ -211,7 +211,7 @@ namespace CrashReporter
         var startTime = logfiles.Min(x => x.CreationTime).AddMinutes(-1);
         var endTime   = logfiles.Max(x => x.LastWriteTime).AddMinutes(1);
 
-        var eventLog    = new EventLog("Application");
+        using var eventLog = new EventLog("Application");
         var logSources  = new List<string> { "Application Error", ".NET Runtime" };
         // The entries are copied into an array because EventLogEntryCollection is not a generic
         // sequence, and LINQ needs one.
