@@ -309,6 +309,8 @@ namespace CrashReporter
         var fileStreamContent    = new StreamContent(File.OpenRead(zipFilePath));
         multipartFormContent.Add(fileStreamContent, name: "CrashReportFile", fileName: Path.GetFileName(zipFilePath));
 
+        // Disposing the form disposes its file content and so closes the zip file.
+        using (multipartFormContent)
         using (var httpClient = new System.Net.Http.HttpClient())
         {
           var response = await httpClient.PostAsync(url, multipartFormContent);
