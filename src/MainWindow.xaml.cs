@@ -49,7 +49,7 @@ namespace CrashReporter
         // Changing the mode also changes the headline shown to the user.
         MainText = _reportMode == ReportMode.Crash
                        ? "We're sorry, but something unexpected happened."
-                       : $"Amuse did not exit properly in the previous session";
+                       : "Amuse did not exit properly in the previous session";
       }
     }
 
