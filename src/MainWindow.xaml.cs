@@ -255,7 +255,7 @@ namespace CrashReporter
       // "EventLog-abc.txt" and "CrashDump-abc.zip".
       var fileName     = Path.GetFileNameWithoutExtension(logFiles.FirstOrDefault().Name.Replace("Amuse-", ""));
       var eventLogPath = Path.Combine(logDirectory, "EventLog-" + fileName + ".txt");
-      var zipFilePath  = System.IO.Path.Combine(logDirectory, "CrashDump-" + fileName + ".zip");
+      var zipFilePath  = Path.Combine(logDirectory, "CrashDump-" + fileName + ".zip");
       try
       {
         // An archive left from an earlier attempt on the same log is replaced, not added to.
@@ -311,7 +311,7 @@ namespace CrashReporter
 
         // Disposing the form disposes its file content and so closes the zip file.
         using (multipartFormContent)
-        using (var httpClient = new System.Net.Http.HttpClient())
+        using (var httpClient = new HttpClient())
         {
           var response = await httpClient.PostAsync(url, multipartFormContent);
           if (!response.IsSuccessStatusCode)
