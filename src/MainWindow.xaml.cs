@@ -156,7 +156,7 @@ namespace CrashReporter
       }
       catch (Exception ex)
       {
-        ErrorMessage      = ex.Message;
+        ErrorMessage   = ex.Message;
         // Only Close is enabled again after a failure. Send stays disabled.
         IsCloseEnabled = true;
       }
